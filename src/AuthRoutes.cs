@@ -5,6 +5,7 @@ namespace MeetingCopilot.Core;
 /// </summary>
 public static class AuthRoutes {
   public const string Config = "/api/auth-config";
+  public const string SignIn = "/api/auth/sign-in/email";
   public const string SignUp = "/api/auth/sign-up/email";
   public const string VerifyEmail = "/api/auth/email-otp/verify-email";
   public const string SendVerification = "/api/auth/email-otp/send-verification-otp";

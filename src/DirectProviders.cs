@@ -81,6 +81,57 @@ public sealed partial class DirectProviders : IDisposable
             storage.Write(StoreName, JsonSerializer.SerializeToUtf8Bytes(reports.Values, Wire.Json));
         }
     }
+    private async Task Flush()
+    {
+        CancellationToken ct;
+        lock (gate)
+        {
+            if (disposed)
+            {
+                return;
+            }
+            ct = session.Token;
+        }
+        try
+        {
+            await reportGate.WaitAsync(ct);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+        try
+        {
+            string account;
+            DirectReport[] pending;
+            lock (gate)
+            {
+                account = owner;
+                pending = reports.Values.ToArray();
+            }
+            foreach (DirectReport report in pending)
+            {
+                await api.ManagedJson("/api/managed/direct/report", report, ct);
+                lock (gate)
+                {
+                    if (owner != account)
+                    {
+                        return;
+                    }
+                    reports.Remove(report.Id);
+                    try { Persist(); } catch { }
+                }
+            }
+        }
+        catch
+        {
+            // Unsent reports stay queued for the next flush.
+        }
+        finally
+        {
+            reportGate.Release();
+        }
+    }
     internal void ClearKeys()
     {
         lock (gate)
@@ -426,7 +477,7 @@ public sealed partial class DirectProviders : IDisposable
             {
                 if (!issued && Guid.TryParse(id, out _))
                 {
-                    Queue(new(id, "cancelled", StatusCode: failureStatus), account);
+                    Queue(new(id, "cancelled", FailureStatus: failureStatus), account);
                 }
             }
         }
