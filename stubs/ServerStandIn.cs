@@ -194,7 +194,7 @@ public static class ServerStandIn
     internal static string B64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     /// <summary>Seals the bundle to the client's P-256 key: raw ECDH secret, AES-GCM, tag after the ciphertext.</summary>
-    static JsonObject Seal(JsonNode bundle, byte[] x, byte[] y)
+    public static JsonObject Seal(JsonNode bundle, byte[] x, byte[] y)
     {
         using var client = ECDiffieHellman.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = x, Y = y } });
         using var server = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);

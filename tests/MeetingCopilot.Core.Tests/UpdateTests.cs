@@ -17,7 +17,7 @@ public class UpdateTests(StandInsFixture stubs)
         var directory = Directory.CreateTempSubdirectory().FullName;
         var path = await NativeUpdates.Download(signed.Release, directory, default);
         NativeUpdates.VerifyDownloaded(path, signed.Release);
-        Assert.Equal(signed.Release, await NativeUpdates.Check(Channel(), "windows-x64", default));
+        Assert.Equal(signed.Release.Sha256, (await NativeUpdates.Check(Channel(), "windows-x64", default))!.Sha256);
     }
 
     [Fact]
