@@ -6,7 +6,4 @@ await using var standIns = await StandIns.Start(args);
 Console.WriteLine($"server {standIns.Server}");
 Console.WriteLine($"proxy {standIns.Proxy}");
 Console.WriteLine($"feed key {standIns.Feed.PublicKey}");
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();
-await stop.Task;
+await standIns.WaitForShutdown();

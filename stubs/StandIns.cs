@@ -53,6 +53,9 @@ public sealed class StandIns : IAsyncDisposable
         return new StandIns(app, new ConnectProxy(settings.GetValue("ProxyPort", 0), tlsPort), state, feed);
     }
 
+    /// <summary>Completes when the process is asked to stop (Ctrl+C or SIGTERM).</summary>
+    public Task WaitForShutdown() => app.WaitForShutdownAsync();
+
     private static string Resource(string name)
     {
         using var reader = new StreamReader(typeof(StandIns).Assembly.GetManifestResourceStream(name)!);
