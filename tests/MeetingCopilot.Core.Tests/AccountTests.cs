@@ -11,6 +11,9 @@ public class AccountTests(StandInsFixture stubs)
         using var api = new ApiClient(new MemoryStore(), stubs.StandIns.Server.ToString());
         await api.SignIn("ada@example.com", "correct horse", default);
         Assert.Equal("ada@example.com", api.User!.Email);
+        api.SignOut();
+        Assert.Null(api.User);
+        Assert.Equal(401, (await Assert.ThrowsAsync<ServiceException>(() => api.Json("GET", "/api/usage", null, default))).Status);
 
         using var other = new ApiClient(new MemoryStore(), stubs.StandIns.Server.ToString());
         foreach (var email in new[] { "", "ada at example.com" })

@@ -57,6 +57,26 @@ public class ManagedTests(StandInsFixture stubs)
     }
 
     [Fact]
+    public async Task A_report_the_server_missed_stays_in_the_store_until_the_next_sign_in()
+    {
+        var store = new MemoryStore();
+        // A server of its own to stop, over the state whose keys the speech stand-in knows.
+        var first = await StandIns.Start(state: State);
+        using var api = new ApiClient(store, first.Server.ToString());
+        Assert.Equal(401, (await Assert.ThrowsAsync<ServiceException>(() => api.SpeechTicket(default))).Status);
+        await api.SignIn("flush@example.com", "correct horse", default);
+        var lease = await api.SpeechTicket(default);
+        await first.DisposeAsync();
+        api.Direct.FinishSpeech(lease, 32_000, "req-2");
+        await StandInsFixture.Eventually(() => store.Items.Values.Any(data => System.Text.Encoding.UTF8.GetString(data).Contains(lease.Id)));
+
+        await using var back = await StandIns.Start(state: State);
+        using var again = new ApiClient(store, back.Server.ToString());
+        await again.SignIn("flush@example.com", "correct horse", default);
+        await StandInsFixture.Eventually(() => Reports(again.User!.Id).Any(r => r.Id == lease.Id));
+    }
+
+    [Fact]
     public async Task Live_audio_is_transcribed_with_silence_skipped_and_reported()
     {
         using var api = await stubs.SignedIn();
