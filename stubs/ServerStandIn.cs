@@ -15,7 +15,6 @@ public sealed class ServerState
         public readonly string Provider = provider;
         public readonly string KeyId = Guid.NewGuid().ToString();
         public readonly string ApiKey = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(20));
-        public bool Issued;
         /// <summary>Set when the provider has revoked this key; its grant is then refused.</summary>
         public bool Revoked;
     }
@@ -141,7 +140,6 @@ public static class ServerStandIn
             if (key is null) return Error(503, "NO_PROVIDER_KEY", "No provider key is available.");
             var credential = new ServerState.Credential(Guid.NewGuid().ToString(), account, key, models, DateTimeOffset.UtcNow.AddSeconds(600).ToUnixTimeSeconds());
             state.Credentials[credential.Id] = credential;
-            key.Issued = true;
             var bundle = new JsonObject
             {
                 ["id"] = credential.Id, ["keyId"] = key.KeyId, ["provider"] = provider, ["apiKey"] = key.ApiKey,

@@ -22,7 +22,7 @@ public static class SpeechStandIn
             string header = context.Request.Headers.Authorization.ToString();
             lock (state.Gate)
             {
-                if (!header.StartsWith("Token ") || !state.Pool.Any(k => k.Provider == "deepgram" && k.Issued && !k.Revoked && k.ApiKey == header[6..]))
+                if (!header.StartsWith("Token ") || !state.Credentials.Values.Any(c => c.Key is { Provider: "deepgram", Revoked: false } && c.Key.ApiKey == header[6..]))
                     return Results.Json(new { err_code = "INVALID_AUTH", err_msg = "Invalid credentials." }, statusCode: 401);
                 string token = string.Join('.', new[] { "{\"alg\":\"HS256\"}", $"{{\"exp\":{DateTimeOffset.UtcNow.AddSeconds(GrantSeconds).ToUnixTimeSeconds()}}}" }
                     .Select(part => ServerStandIn.B64Url(Encoding.UTF8.GetBytes(part))).Append(ServerStandIn.B64Url(RandomNumberGenerator.GetBytes(32))));

@@ -26,9 +26,9 @@ public sealed class StandInsFixture : IAsyncLifetime
     public async Task DisposeAsync() => await StandIns.DisposeAsync();
 
     /// <summary>A client signed in to the server stand-in as a new account.</summary>
-    public async Task<ApiClient> SignedIn(ISecretStore? store = null, Uri? server = null)
+    public async Task<ApiClient> SignedIn()
     {
-        var api = new ApiClient(store ?? new MemoryStore(), (server ?? StandIns.Server).ToString());
+        var api = new ApiClient(new MemoryStore(), StandIns.Server.ToString());
         await api.SignIn($"{Guid.NewGuid():N}@example.com", "correct horse", default);
         return api;
     }
