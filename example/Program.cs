@@ -5,6 +5,7 @@ using MeetingCopilot.Core;
 
 var store = new FileStore(Directory.CreateTempSubdirectory("meeting-copilot-example").FullName);
 using var api = new ApiClient(store, args[0]);
+await api.Json("POST", AuthRoutes.SignUp, new JsonObject { ["name"] = "Example", ["email"] = "example@example.com", ["password"] = "example password" }, default);
 await api.SignIn("example@example.com", "example password", default);
 Console.WriteLine($"signed in as {api.User!.Email}");
 
@@ -40,11 +41,20 @@ Console.WriteLine($"\"{line}\" looks like a question: {Wire.LooksLikeQuestion(li
 var request = (JsonNode)AnswerDepth.Apply(new { prompt = line, flag = "copilot", bg = Wire.Background(profile) }, "copilot", AnswerDepth.Brief);
 var call = ProviderProtocol.Build("anthropic", "claude-sonnet-5", request, 1024);
 Console.WriteLine($"answer request: POST {call.Url} (count at {call.CountUrl}), about {call.Estimate} tokens");
+Console.Write("answer: ");
+var answer = await api.Direct.Complete("anthropic", "claude-sonnet-5", request, Console.Write, default);
+Console.WriteLine($"\nanswer tokens: {answer.Input} input ({answer.CacheWrite} written to the cache), {answer.Output} output");
 
 var update = await NativeUpdates.CheckSigned(new NativeUpdateChannel("https://updates.example/native/windows-x64.json", args[1], "stable"), "windows-x64", default);
 Console.WriteLine(update is null ? "no update" : $"update {update.Release.Version} available: {update.Release.Url}");
 
+// Usage reports reach the server in the background: give the answer's a moment to land.
 var usage = UsageSnapshot.Parse(await api.Json("GET", "/api/usage", null, default))!;
+for (var wait = 0; usage.Tokens.Used == 0 && wait < 50; wait++)
+{
+    await Task.Delay(100);
+    usage = UsageSnapshot.Parse(await api.Json("GET", "/api/usage", null, default))!;
+}
 Console.WriteLine($"AI usage: {UsageText.AiSummary(usage.Tokens)}; speech: {UsageText.SpeechSummary(usage.Seconds)}; {UsageText.Reset(usage.ResetAt, DateTimeOffset.UtcNow)}");
 
 /// <summary>The host's secret store: one file per name in a folder.</summary>

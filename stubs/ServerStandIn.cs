@@ -1,5 +1,5 @@
-// Stand-in for the product's own server (Wire.Api), which can't be had here: sign-in, usage,
-// interview profiles, notes and the managed direct-provider routes, with its state in memory.
+// Stand-in for the product's own server (Wire.Api), which can't be had here: the account routes,
+// usage, interview profiles, notes and the managed direct-provider routes, with its state in memory.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -9,7 +9,12 @@ namespace MeetingCopilot.Stubs;
 /// <summary>Everything the server stand-in knows, kept in memory; one instance can outlive a restart.</summary>
 public sealed class ServerState
 {
-    public sealed record User(string Id, string Email, string Password);
+    public sealed class User(string id, string email, string name, string password)
+    {
+        public readonly string Id = id, Email = email, Name = name;
+        public string Password = password;
+        public bool Verified;
+    }
     public sealed class PoolKey(string provider)
     {
         public readonly string Provider = provider;
@@ -19,10 +24,22 @@ public sealed class ServerState
         public bool Revoked;
     }
     public sealed record Credential(string Id, string Account, PoolKey Key, string[] Models, long ExpiresAt);
-    public sealed record Lease(string Id, string Account, string Provider, int Seconds);
+    public sealed record Lease(string Id, string Account, string Provider, string Model, int Seconds);
 
     public const int LeaseSeconds = 300;
-    public static readonly Dictionary<string, string[]> Models = new() { ["deepgram"] = ["nova-3"] };
+    public static readonly Dictionary<string, string[]> Models = new()
+    {
+        ["deepgram"] = ["nova-3"], ["anthropic"] = ["claude-sonnet-5", "claude-haiku-5-5"], ["openai"] = ["gpt-6-luna", "gpt-5.6-terra"],
+        ["gemini"] = ["gemini-3.8-flash", "gemini-3.1-pro-preview"], ["deepseek"] = ["deepseek-chat", "deepseek-reasoner"],
+        ["celeris"] = ["celeris-gemma-4", "celeris-llama-4-scout"],
+    };
+    /// <summary>Each model's tokens count this many times against the token allowance.</summary>
+    public static readonly Dictionary<string, double> Weights = new()
+    {
+        ["anthropic/claude-sonnet-5"] = 3, ["anthropic/claude-haiku-5-5"] = 1, ["openai/gpt-6-luna"] = 2, ["openai/gpt-5.6-terra"] = 1,
+        ["gemini/gemini-3.8-flash"] = 1, ["gemini/gemini-3.1-pro-preview"] = 4, ["deepseek/deepseek-chat"] = 1,
+        ["deepseek/deepseek-reasoner"] = 2, ["celeris/celeris-gemma-4"] = 5, ["celeris/celeris-llama-4-scout"] = 2,
+    };
 
     public readonly object Gate = new();
     public readonly Dictionary<string, User> Users = new(StringComparer.OrdinalIgnoreCase);
@@ -33,12 +50,23 @@ public sealed class ServerState
     public readonly Dictionary<string, Credential> Credentials = new();
     public readonly Dictionary<string, Lease> Leases = new();
     public readonly Dictionary<string, JsonNode> Reports = new();
+    /// <summary>API keys with the instructions each has been sent, which the provider stand-ins then read from their cache.</summary>
+    public readonly HashSet<string> Cached = new();
+    /// <summary>The last code sent to each address, keyed by its purpose and the address ("email-verification ada@example.com").</summary>
+    public readonly Dictionary<string, string> Codes = new(StringComparer.OrdinalIgnoreCase);
     public double TokenLimit = 100_000;
     public double SecondsLimit = 3_600;
+    public bool EmailVerification = true;
+    public bool PasswordReset = true;
 
-    public double SecondsUsed(string account) => Reports.Values
-        .Where(r => Leases.TryGetValue(r["id"]!.GetValue<string>(), out var lease) && lease.Account == account)
-        .Sum(r => r["consumed"]?.GetValue<int>() ?? 0);
+    IEnumerable<(Lease Lease, JsonNode Report)> Reported(string account) => Reports.Values
+        .Select(r => (Lease: Leases.GetValueOrDefault(r["id"]!.GetValue<string>())!, Report: r)).Where(p => p.Lease?.Account == account);
+
+    public double SecondsUsed(string account) => Reported(account).Sum(p => p.Report["consumed"]?.GetValue<int>() ?? 0);
+
+    /// <summary>The tokens the account's reports carry, each weighted by its model.</summary>
+    public double TokensUsed(string account) => Reported(account).Sum(p => Weights.GetValueOrDefault($"{p.Lease.Provider}/{p.Lease.Model}")
+        * new[] { "inputTokens", "cacheReadTokens", "outputTokens" }.Sum(field => p.Report[field]?.GetValue<int>() ?? 0));
 }
 
 public static class ServerStandIn
@@ -62,33 +90,87 @@ public static class ServerStandIn
 
     public static void Map(WebApplication app, ServerState state)
     {
-        app.MapPost("/api/auth/sign-in/email", (JsonNode body) =>
+        app.MapGet("/api/auth-config", () =>
         {
-            string email = body["email"]?.GetValue<string>() ?? "", password = body["password"]?.GetValue<string>() ?? "";
-            if (email.Length == 0 || password.Length == 0) return Error(400, "INVALID_INPUT", "Email and password are required.");
+            lock (state.Gate) return Results.Json(new { emailVerification = state.EmailVerification, passwordReset = state.PasswordReset });
+        });
+
+        app.MapPost("/api/auth/sign-up/email", (JsonNode body) =>
+        {
+            string name = Field(body, "name"), email = Field(body, "email"), password = Field(body, "password");
+            if (name.Length == 0 || email.Length == 0 || password.Length == 0) return Error(400, "INVALID_INPUT", "Name, email and password are required.");
             lock (state.Gate)
             {
-                // The first sign-in of an email sets its password.
-                if (!state.Users.TryGetValue(email, out var user))
-                    state.Users[email] = user = new(Guid.NewGuid().ToString(), email, password);
-                if (user.Password != password) return Error(401, "INVALID_EMAIL_OR_PASSWORD", "Invalid email or password.");
-                string token = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
-                state.Sessions[token] = user.Id;
-                return Results.Json(new { token, user = new { id = user.Id, email = user.Email, name = email.Split('@')[0] } });
+                if (state.Users.ContainsKey(email)) return Error(422, "USER_ALREADY_EXISTS", "An account with this email already exists.");
+                var user = state.Users[email] = new(Guid.NewGuid().ToString(), email, name, password) { Verified = !state.EmailVerification };
+                if (!user.Verified) Send(state, "email-verification", email);
+                return Results.Json(new { token = user.Verified ? Session(state, user) : null, user = Public(user) });
+            }
+        });
+
+        app.MapPost("/api/auth/email-otp/send-verification-otp", (JsonNode body) =>
+        {
+            lock (state.Gate)
+                if (state.Users.ContainsKey(Field(body, "email"))) Send(state, Field(body, "type"), Field(body, "email"));
+            return Results.Json(new { success = true });
+        });
+
+        app.MapPost("/api/auth/email-otp/verify-email", (JsonNode body) =>
+        {
+            lock (state.Gate)
+            {
+                if (!Redeem(state, "email-verification", body) || !state.Users.TryGetValue(Field(body, "email"), out var user))
+                    return Error(400, "INVALID_OTP", "The code is wrong or already used.");
+                user.Verified = true;
+                return Results.Json(new { status = true, user = Public(user) });
+            }
+        });
+
+        app.MapPost("/api/auth/sign-in/email", (JsonNode body) =>
+        {
+            string email = Field(body, "email"), password = Field(body, "password");
+            lock (state.Gate)
+            {
+                if (!state.Users.TryGetValue(email, out var user) || user.Password != password)
+                    return Error(401, "INVALID_EMAIL_OR_PASSWORD", "Invalid email or password.");
+                if (state.EmailVerification && !user.Verified) return Error(403, "EMAIL_NOT_VERIFIED", "Verify your email first.");
+                return Results.Json(new { token = Session(state, user), user = Public(user) });
+            }
+        });
+
+        app.MapPost("/api/auth/forget-password/email-otp", (JsonNode body) =>
+        {
+            // The same answer whether the email is known or not.
+            lock (state.Gate)
+                if (state.PasswordReset && state.Users.ContainsKey(Field(body, "email"))) Send(state, "forget-password", Field(body, "email"));
+            return Results.Json(new { success = true });
+        });
+
+        app.MapPost("/api/auth/email-otp/reset-password", (JsonNode body) =>
+        {
+            lock (state.Gate)
+            {
+                if (Field(body, "password").Length == 0 || !Redeem(state, "forget-password", body)) return Error(400, "INVALID_OTP", "The code is wrong or already used.");
+                var user = state.Users[Field(body, "email")];
+                user.Password = Field(body, "password");
+                // The code proves the mailbox as well.
+                user.Verified = true;
+                return Results.Json(new { success = true });
             }
         });
 
         app.MapGet("/api/usage", Signed(state, (_, account, _) =>
         {
-            double seconds = state.SecondsUsed(account);
+            double seconds = state.SecondsUsed(account), tokens = state.TokensUsed(account);
             return Results.Json(new
             {
                 usage = new
                 {
                     plan = "free",
-                    tokens = new { limit = state.TokenLimit, used = 0, reserved = 0, remaining = state.TokenLimit },
+                    tokens = new { limit = state.TokenLimit, used = tokens, reserved = 0, remaining = Math.Max(0, state.TokenLimit - tokens) },
                     seconds = new { limit = state.SecondsLimit, used = seconds, reserved = 0, remaining = Math.Max(0, state.SecondsLimit - seconds) },
                     resetAt = DateTimeOffset.UtcNow.Date.AddDays(7).ToString("O"),
+                    modelCosts = ServerState.Weights.ToDictionary(w => w.Key, w => new { weight = w.Value }),
                 },
             });
         }));
@@ -159,10 +241,10 @@ public static class ServerStandIn
             if (!Guid.TryParse(id, out Guid _) || state.Leases.ContainsKey(id)) return Error(400, "INVALID_LEASE", "Send a new lease id.");
             if (!credential.Models.Contains(model)) return Error(400, "MODEL_UNAVAILABLE", "Choose a model enabled for your plan.");
             bool speech = credential.Key.Provider == "deepgram";
-            double left = speech ? state.SecondsLimit - state.SecondsUsed(account) : state.TokenLimit;
+            double left = speech ? state.SecondsLimit - state.SecondsUsed(account) : state.TokenLimit - state.TokensUsed(account);
             if (left <= 0) return Error(402, "WEEKLY_LIMIT", "The free allowance is used up until it resets.");
             int seconds = speech ? (int)Math.Min(ServerState.LeaseSeconds, left) : 0;
-            state.Leases[id] = new(id, account, credential.Key.Provider, seconds);
+            state.Leases[id] = new(id, account, credential.Key.Provider, model, seconds);
             return Results.Json(new { id, seconds, maxOutputTokens = 4096, available = left });
         }));
 
@@ -182,6 +264,29 @@ public static class ServerStandIn
             return Results.Json(new { ok = true });
         }));
     }
+
+    static string Field(JsonNode? body, string key) => body?[key]?.GetValue<string>() ?? "";
+
+    static string Session(ServerState state, ServerState.User user)
+    {
+        string token = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
+        state.Sessions[token] = user.Id;
+        return token;
+    }
+
+    static object Public(ServerState.User user) => new { id = user.Id, email = user.Email, name = user.Name };
+
+    /// <summary>Sends a new six-digit code: the stand-in's mail outbox is its output, and the code is kept to be checked.</summary>
+    static void Send(ServerState state, string type, string email)
+    {
+        string code = RandomNumberGenerator.GetInt32(1_000_000).ToString("D6");
+        state.Codes[$"{type} {email}"] = code;
+        Console.WriteLine($"mail {email} {code}");
+    }
+
+    /// <summary>Takes the body's code once, when it is the last one sent to its email for that purpose.</summary>
+    static bool Redeem(ServerState state, string type, JsonNode body) =>
+        state.Codes.TryGetValue($"{type} {Field(body, "email")}", out var code) && code == Field(body, "otp") && state.Codes.Remove($"{type} {Field(body, "email")}");
 
     static Dictionary<string, JsonNode> Of(Dictionary<string, Dictionary<string, JsonNode>> all, string account) =>
         all.TryGetValue(account, out var items) ? items : all[account] = new();

@@ -1,6 +1,6 @@
 // Starts the stand-ins on loopback: the product's server over plain HTTP, a TLS endpoint for the
-// speech provider and the update feed (certificate in certs/, key beside the app), and the CONNECT
-// proxy that leads every https host to that endpoint.
+// speech and model providers and the update feed (certificate in certs/, key beside the app), and the
+// CONNECT proxy that leads every https host to that endpoint.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -25,8 +25,9 @@ public sealed class StandIns : IAsyncDisposable
     public Uri Server => new(app.Urls.First(url => url.StartsWith("http:", StringComparison.Ordinal)));
     public Uri Proxy => new($"http://127.0.0.1:{proxy.Port}");
 
-    /// <summary>Ports and the feed's release come from settings (ServerPort, TlsPort, ProxyPort: 0 picks a
-    /// free one; FeedVersion; FeedLifetimeHours). A state handed in carries on where an earlier run stopped.</summary>
+    /// <summary>Ports, the feed's release and the account flow come from settings (ServerPort, TlsPort, ProxyPort:
+    /// 0 picks a free one; FeedVersion; FeedLifetimeHours; EmailVerification and PasswordReset, on unless set
+    /// false). A state handed in carries on where an earlier run stopped, settings included.</summary>
     public static async Task<StandIns> Start(string[]? args = null, ServerState? state = null)
     {
         var builder = WebApplication.CreateBuilder(args ?? []);
@@ -41,12 +42,16 @@ public sealed class StandIns : IAsyncDisposable
         });
         var app = builder.Build();
         app.UseWebSockets();
-        state ??= new ServerState();
+        state ??= new ServerState
+        {
+            EmailVerification = settings.GetValue("EmailVerification", true), PasswordReset = settings.GetValue("PasswordReset", true),
+        };
         var signer = ECDsa.Create();
         signer.ImportFromPem(Resource("feed.key"));
         var feed = new FeedState(settings["FeedVersion"] ?? "1.1.0", TimeSpan.FromHours(settings.GetValue("FeedLifetimeHours", 24.0)), signer);
         ServerStandIn.Map(app, state);
         SpeechStandIn.Map(app, state);
+        ProviderStandIn.Map(app, state);
         FeedStandIn.Map(app, feed);
         await app.StartAsync();
         int tlsPort = new Uri(app.Urls.First(url => url.StartsWith("https:", StringComparison.Ordinal))).Port;

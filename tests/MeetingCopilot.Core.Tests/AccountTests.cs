@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using MeetingCopilot.Stubs;
 
 namespace MeetingCopilot.Core.Tests;
@@ -8,20 +9,48 @@ public class AccountTests(StandInsFixture stubs)
     [Fact]
     public async Task Sign_in_checks_its_input_first_and_surfaces_a_wrong_password()
     {
-        using var api = new ApiClient(new MemoryStore(), stubs.StandIns.Server.ToString());
-        await api.SignIn("ada@example.com", "correct horse", default);
-        Assert.Equal("ada@example.com", api.User!.Email);
+        using var api = await stubs.SignedIn();
+        var email = api.User!.Email;
+        Assert.Equal("Test", api.User.Name);
         api.SignOut();
         Assert.Null(api.User);
         Assert.Equal(401, (await Assert.ThrowsAsync<ServiceException>(() => api.Json("GET", "/api/usage", null, default))).Status);
 
         using var other = new ApiClient(new MemoryStore(), stubs.StandIns.Server.ToString());
-        foreach (var email in new[] { "", "ada at example.com" })
-            Assert.Equal("Enter a valid email address.", (await Assert.ThrowsAsync<ArgumentException>(() => other.SignIn(email, "correct horse", default))).Message);
-        lock (stubs.StandIns.State.Gate) Assert.DoesNotContain("ada at example.com", stubs.StandIns.State.Users.Keys);
-        var refused = await Assert.ThrowsAsync<ServiceException>(() => other.SignIn("ada@example.com", "wrong horse", default));
+        foreach (var address in new[] { "", "ada at example.com" })
+            Assert.Equal("Enter a valid email address.", (await Assert.ThrowsAsync<ArgumentException>(() => other.SignIn(address, "correct horse", default))).Message);
+        var refused = await Assert.ThrowsAsync<ServiceException>(() => other.SignIn(email, "wrong horse", default));
         Assert.Equal(401, refused.Status);
         Assert.Null(other.User);
+    }
+
+    [Fact]
+    public async Task An_account_is_created_verified_and_its_password_reset_with_emailed_codes()
+    {
+        await using var server = await StandIns.Start();
+        using var api = new ApiClient(new MemoryStore(), server.Server.ToString());
+        var email = $"{Guid.NewGuid():N}@example.com";
+        string Mail(string type) { lock (server.State.Gate) return $"Your code is {server.State.Codes[$"{type} {email}"]}. It expires in 10 minutes."; }
+        JsonObject Body(params (string Key, string Value)[] fields) => new([.. fields.Select(f => KeyValuePair.Create(f.Key, (JsonNode?)f.Value)), new("email", email)]);
+
+        Assert.Equal(new AuthConfig(true, true), AuthConfig.Parse(await api.Json("GET", AuthRoutes.Config, null, default)));
+        var created = await api.Json("POST", AuthRoutes.SignUp, Body(("name", "Ada"), ("password", "correct horse")), default);
+        Assert.Null(created["token"]);
+        Assert.Equal(422, (await Assert.ThrowsAsync<ServiceException>(() => api.Json("POST", AuthRoutes.SignUp, Body(("name", "Ada"), ("password", "other horse")), default))).Status);
+        Assert.True(AuthRules.IsUnverified(await Assert.ThrowsAsync<ServiceException>(() => api.SignIn(email, "correct horse", default))));
+
+        await api.Json("POST", AuthRoutes.SendVerification, Body(("type", "email-verification")), default);
+        var code = AuthRules.NormalizeCode(Mail("email-verification"));
+        var wrong = $"{(int.Parse(code) + 1) % 1_000_000:D6}";
+        Assert.Equal("INVALID_OTP", (await Assert.ThrowsAsync<ServiceException>(() => api.Json("POST", AuthRoutes.VerifyEmail, Body(("otp", wrong)), default))).Code);
+        await api.Json("POST", AuthRoutes.VerifyEmail, Body(("otp", code)), default);
+        await api.SignIn(email, "correct horse", default);
+        Assert.Equal("Ada", api.User!.Name);
+
+        await api.Json("POST", AuthRoutes.ForgotPassword, Body(), default);
+        await api.Json("POST", AuthRoutes.ResetPassword, Body(("otp", AuthRules.NormalizeCode(Mail("forget-password"))), ("password", "battery staple")), default);
+        Assert.Equal(401, (await Assert.ThrowsAsync<ServiceException>(() => api.SignIn(email, "correct horse", default))).Status);
+        await api.SignIn(email, "battery staple", default);
     }
 
     [Fact]
@@ -29,9 +58,9 @@ public class AccountTests(StandInsFixture stubs)
     {
         var store = new MemoryStore();
         var email = $"{Guid.NewGuid():N}@example.com";
-        var first = await StandIns.Start();
+        var first = await StandIns.Start(["--EmailVerification", "false"]);
         using var offline = new ApiClient(store, first.Server.ToString());
-        await offline.SignIn(email, "correct horse", default);
+        await StandInsFixture.SignUp(offline, email);
         await first.DisposeAsync();
 
         var workspace = new WorkspaceStore(offline, store);

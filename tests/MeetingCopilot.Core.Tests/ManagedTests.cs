@@ -64,7 +64,7 @@ public class ManagedTests(StandInsFixture stubs)
         var first = await StandIns.Start(state: State);
         using var api = new ApiClient(store, first.Server.ToString());
         Assert.Equal(401, (await Assert.ThrowsAsync<ServiceException>(() => api.SpeechTicket(default))).Status);
-        await api.SignIn("flush@example.com", "correct horse", default);
+        await StandInsFixture.SignUp(api, "flush@example.com");
         var lease = await api.SpeechTicket(default);
         await first.DisposeAsync();
         api.Direct.FinishSpeech(lease, 32_000, "req-2");

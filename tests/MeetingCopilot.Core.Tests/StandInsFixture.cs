@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.Json.Nodes;
 using MeetingCopilot.Stubs;
 
 namespace MeetingCopilot.Core.Tests;
@@ -12,14 +13,15 @@ public sealed class MemoryStore : ISecretStore
     public void Delete(string name) => Items.Remove(name);
 }
 
-/// <summary>The stand-ins on free loopback ports, with this process's https traffic sent through their proxy.</summary>
+/// <summary>The stand-ins on free loopback ports, accounts taken without an emailed code, with this process's https
+/// traffic sent through their proxy.</summary>
 public sealed class StandInsFixture : IAsyncLifetime
 {
     public StandIns StandIns { get; private set; } = null!;
 
     public async Task InitializeAsync()
     {
-        StandIns = await StandIns.Start();
+        StandIns = await StandIns.Start(["--EmailVerification", "false"]);
         HttpClient.DefaultProxy = new WebProxy(StandIns.Proxy, BypassOnLocal: true);
     }
 
@@ -29,8 +31,15 @@ public sealed class StandInsFixture : IAsyncLifetime
     public async Task<ApiClient> SignedIn()
     {
         var api = new ApiClient(new MemoryStore(), StandIns.Server.ToString());
-        await api.SignIn($"{Guid.NewGuid():N}@example.com", "correct horse", default);
+        await SignUp(api, $"{Guid.NewGuid():N}@example.com");
         return api;
+    }
+
+    /// <summary>Signs a new account up on the client's server, then in.</summary>
+    public static async Task SignUp(ApiClient api, string email)
+    {
+        await api.Json("POST", AuthRoutes.SignUp, new JsonObject { ["name"] = "Test", ["email"] = email, ["password"] = "correct horse" }, default);
+        await api.SignIn(email, "correct horse", default);
     }
 
     public static async Task Eventually(Func<bool> condition)
