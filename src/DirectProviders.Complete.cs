@@ -54,7 +54,7 @@ public sealed partial class DirectProviders
             }
             catch (Exception error)
             {
-                sending?.ContinueWith(t => { if (t.IsCompletedSuccessfully) { t.Result.Dispose(); } }, TaskScheduler.Default);
+                Drop(sending);
                 Refused(provider, error);
                 if (sending is not null && !ct.IsCancellationRequested)
                 {
@@ -127,12 +127,18 @@ public sealed partial class DirectProviders
             {
                 if (!complete)
                 {
-                    sending?.ContinueWith(t => { if (t.IsCompletedSuccessfully) { t.Result.Dispose(); } }, TaskScheduler.Default);
+                    Drop(sending);
                     Queue(Report("cancelled"), account);
                 }
             }
         }
         throw new IOException("No provider pool key could answer this request.");
+    }
+
+    /// <summary>Disposes the provider's response once it arrives, when nothing will read it.</summary>
+    private static void Drop(Task<HttpResponseMessage>? sending)
+    {
+        sending?.ContinueWith(t => { if (t.IsCompletedSuccessfully) { t.Result.Dispose(); } }, TaskScheduler.Default);
     }
 
     /// <summary>The token counts, reference and end of one provider's answer stream, read event by event.</summary>

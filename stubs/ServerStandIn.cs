@@ -27,12 +27,6 @@ public sealed class ServerState
     public sealed record Lease(string Id, string Account, string Provider, string Model, int Seconds);
 
     public const int LeaseSeconds = 300;
-    public static readonly Dictionary<string, string[]> Models = new()
-    {
-        ["deepgram"] = ["nova-3"], ["anthropic"] = ["claude-sonnet-5", "claude-haiku-5-5"], ["openai"] = ["gpt-6-luna", "gpt-5.6-terra"],
-        ["gemini"] = ["gemini-3.8-flash", "gemini-3.1-pro-preview"], ["deepseek"] = ["deepseek-chat", "deepseek-reasoner"],
-        ["celeris"] = ["celeris-gemma-4", "celeris-llama-4-scout"],
-    };
     /// <summary>Each model's tokens count this many times against the token allowance.</summary>
     public static readonly Dictionary<string, double> Weights = new()
     {
@@ -40,6 +34,9 @@ public sealed class ServerState
         ["gemini/gemini-3.8-flash"] = 1, ["gemini/gemini-3.1-pro-preview"] = 4, ["deepseek/deepseek-chat"] = 1,
         ["deepseek/deepseek-reasoner"] = 2, ["celeris/celeris-gemma-4"] = 5, ["celeris/celeris-llama-4-scout"] = 2,
     };
+    /// <summary>The models each provider serves: the weighted ones, and speech's.</summary>
+    public static readonly Dictionary<string, string[]> Models = new(Weights.Keys.Select(key => key.Split('/'))
+        .GroupBy(parts => parts[0], parts => parts[1]).ToDictionary(models => models.Key, models => models.ToArray())) { ["deepgram"] = ["nova-3"] };
 
     public readonly object Gate = new();
     public readonly Dictionary<string, User> Users = new(StringComparer.OrdinalIgnoreCase);
@@ -59,8 +56,11 @@ public sealed class ServerState
     public bool EmailVerification = true;
     public bool PasswordReset = true;
 
-    IEnumerable<(Lease Lease, JsonNode Report)> Reported(string account) => Reports.Values
-        .Select(r => (Lease: Leases.GetValueOrDefault(r["id"]!.GetValue<string>())!, Report: r)).Where(p => p.Lease?.Account == account);
+    IEnumerable<(Lease Lease, JsonNode Report)> Reported(string account) =>
+        from report in Reports.Values
+        let lease = Leases.GetValueOrDefault(report["id"]!.GetValue<string>())
+        where lease?.Account == account
+        select (lease, report);
 
     public double SecondsUsed(string account) => Reported(account).Sum(p => p.Report["consumed"]?.GetValue<int>() ?? 0);
 
@@ -129,6 +129,7 @@ public static class ServerStandIn
         app.MapPost("/api/auth/sign-in/email", (JsonNode body) =>
         {
             string email = Field(body, "email"), password = Field(body, "password");
+            if (email.Length == 0 || password.Length == 0) return Error(400, "INVALID_INPUT", "Email and password are required.");
             lock (state.Gate)
             {
                 if (!state.Users.TryGetValue(email, out var user) || user.Password != password)
@@ -285,8 +286,11 @@ public static class ServerStandIn
     }
 
     /// <summary>Takes the body's code once, when it is the last one sent to its email for that purpose.</summary>
-    static bool Redeem(ServerState state, string type, JsonNode body) =>
-        state.Codes.TryGetValue($"{type} {Field(body, "email")}", out var code) && code == Field(body, "otp") && state.Codes.Remove($"{type} {Field(body, "email")}");
+    static bool Redeem(ServerState state, string type, JsonNode body)
+    {
+        string key = $"{type} {Field(body, "email")}";
+        return state.Codes.TryGetValue(key, out var code) && code == Field(body, "otp") && state.Codes.Remove(key);
+    }
 
     static Dictionary<string, JsonNode> Of(Dictionary<string, Dictionary<string, JsonNode>> all, string account) =>
         all.TryGetValue(account, out var items) ? items : all[account] = new();

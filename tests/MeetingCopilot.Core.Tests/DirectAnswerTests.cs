@@ -12,11 +12,6 @@ public class DirectAnswerTests(StandInsFixture stubs)
 
     static JsonNode Request(string background = "") => new JsonObject { ["prompt"] = Question, ["flag"] = "copilot", ["bg"] = background };
 
-    bool Reported(ApiClient api, Func<JsonNode, bool> report)
-    {
-        lock (State.Gate) return State.Reports.Values.Any(r => State.Leases[(string)r["id"]!].Account == api.User!.Id && report(r));
-    }
-
     [Theory]
     [InlineData("anthropic", "claude-sonnet-5")]
     [InlineData("openai", "gpt-6-luna")]
@@ -32,7 +27,7 @@ public class DirectAnswerTests(StandInsFixture stubs)
         Assert.Equal(pieces.Count, usage.Output);
         Assert.True(usage.Input + usage.CacheRead > 100);
 
-        await StandInsFixture.Eventually(() => Reported(api, r => (string)r["status"]! == "complete"));
+        await StandInsFixture.Eventually(() => stubs.Reports(api.User!.Id).Any(r => r.Status == "complete"));
         var snapshot = UsageSnapshot.Parse(await api.Json("GET", "/api/usage", null, default))!;
         Assert.Equal(snapshot.ModelCosts![$"{provider}/{model}"].Weight * (usage.Input + usage.CacheRead + usage.Output), snapshot.Tokens.Used);
     }
@@ -50,8 +45,8 @@ public class DirectAnswerTests(StandInsFixture stubs)
             Assert.True((await api.Direct.Complete(provider, model, Request(), _ => { }, default)).Output > 0);
         }
         finally { revoked.Revoked = false; }
-        await StandInsFixture.Eventually(() => Reported(api, r => (string)r["status"]! == "complete"));
-        Assert.Equal(provider == "deepseek", Reported(api, r => (int?)r["failureStatus"] == 401 && (string)r["status"]! == "cancelled"));
+        await StandInsFixture.Eventually(() => stubs.Reports(api.User!.Id).Any(r => r.Status == "complete"));
+        Assert.Equal(provider == "deepseek", stubs.Reports(api.User!.Id).Any(r => r is { Status: "cancelled", FailureStatus: 401 }));
     }
 
     [Fact]

@@ -7,15 +7,6 @@ public class ManagedTests(StandInsFixture stubs)
 {
     ServerState State => stubs.StandIns.State;
 
-    JsonReport[] Reports(string account)
-    {
-        lock (State.Gate)
-            return [.. State.Reports.Values.Where(r => State.Leases[(string)r["id"]!].Account == account)
-                .Select(r => new JsonReport((string)r["id"]!, (string)r["status"]!, (int?)r["consumed"], (int?)r["failureStatus"]))];
-    }
-
-    record JsonReport(string Id, string Status, int? Consumed, int? FailureStatus);
-
     /// <summary>16 kHz mono PCM16 frames of a tenth of a second: a tone, then silence.</summary>
     public static byte[][] Audio(double toneSeconds, double silenceSeconds) =>
         [.. Enumerable.Range(0, (int)Math.Round((toneSeconds + silenceSeconds) * 10)).Select(frame =>
@@ -36,7 +27,7 @@ public class ManagedTests(StandInsFixture stubs)
         Assert.Equal(3, lease.Token.Split('.').Length);
         await api.Direct.CheckSpeech(lease, default);
         api.Direct.FinishSpeech(lease, 64_000, "req-1");
-        await StandInsFixture.Eventually(() => Reports(api.User!.Id).Length == 1);
+        await StandInsFixture.Eventually(() => stubs.Reports(api.User!.Id).Length == 1);
         var usage = UsageSnapshot.Parse(await api.Json("GET", "/api/usage", null, default))!;
         Assert.Equal(2, usage.Seconds.Used);
     }
@@ -45,15 +36,16 @@ public class ManagedTests(StandInsFixture stubs)
     public async Task A_key_the_grant_refuses_is_excluded_and_another_one_leased()
     {
         using var api = await stubs.SignedIn();
-        State.Pool[0].Revoked = true;
+        var revoked = State.Pool.First(k => k.Provider == "deepgram");
+        revoked.Revoked = true;
         try
         {
             var lease = await api.SpeechTicket(default);
             await api.Direct.CheckSpeech(lease, default);
             // The refused attempt's lease is reported cancelled with the provider's status.
-            await StandInsFixture.Eventually(() => Reports(api.User!.Id).Any(r => r is { Status: "cancelled", FailureStatus: 401 }));
+            await StandInsFixture.Eventually(() => stubs.Reports(api.User!.Id).Any(r => r is { Status: "cancelled", FailureStatus: 401 }));
         }
-        finally { State.Pool[0].Revoked = false; }
+        finally { revoked.Revoked = false; }
     }
 
     [Fact]
@@ -73,7 +65,7 @@ public class ManagedTests(StandInsFixture stubs)
         await using var back = await StandIns.Start(state: State);
         using var again = new ApiClient(store, back.Server.ToString());
         await again.SignIn("flush@example.com", "correct horse", default);
-        await StandInsFixture.Eventually(() => Reports(again.User!.Id).Any(r => r.Id == lease.Id));
+        await StandInsFixture.Eventually(() => stubs.Reports(again.User!.Id).Any(r => r.Id == lease.Id));
     }
 
     [Fact]
@@ -97,7 +89,7 @@ public class ManagedTests(StandInsFixture stubs)
         await ended.Task.WaitAsync(TimeSpan.FromSeconds(5));
 
         lock (transcripts) Assert.Contains(transcripts, t => !t.Final);
-        await StandInsFixture.Eventually(() => Reports(api.User!.Id).Any(r => r is { Status: "complete", Consumed: 3 }));
+        await StandInsFixture.Eventually(() => stubs.Reports(api.User!.Id).Any(r => r is { Status: "complete", Consumed: 3 }));
     }
 
     [Fact]

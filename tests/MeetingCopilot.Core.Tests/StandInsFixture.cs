@@ -42,6 +42,17 @@ public sealed class StandInsFixture : IAsyncLifetime
         await api.SignIn(email, "correct horse", default);
     }
 
+    /// <summary>The usage reports the server stand-in has taken for an account.</summary>
+    public JsonReport[] Reports(string account)
+    {
+        var state = StandIns.State;
+        lock (state.Gate)
+            return [.. state.Reports.Values.Where(r => state.Leases[(string)r["id"]!].Account == account)
+                .Select(r => new JsonReport((string)r["id"]!, (string)r["status"]!, (int?)r["consumed"], (int?)r["failureStatus"]))];
+    }
+
+    public record JsonReport(string Id, string Status, int? Consumed, int? FailureStatus);
+
     public static async Task Eventually(Func<bool> condition)
     {
         for (var waited = 0; !condition(); waited += 50)
