@@ -268,7 +268,7 @@ public sealed partial class DirectProviders : IDisposable
         }
         JsonNode authorization = await api.ManagedJson("/api/managed/direct/start", new
         {
-            id = id ?? Guid.NewGuid().ToString(), keyId = credential.Id, model, inputTokens = input
+            id = id ?? Guid.NewGuid().ToString(), keyId = credential.KeyId, model, inputTokens = input
         }, ct);
         if (credential.Provider != "deepgram" && UsageSnapshot.Number(authorization["available"]) is double available && available >= 0)
         {

@@ -116,6 +116,10 @@ public sealed class SpeechClient : IAsyncDisposable
                 Failure?.Invoke(ex.Message);
                 break;
             }
+            catch (OperationCanceledException) when (usage is not null)
+            {
+                failures = 0; // the lease's time ran out: a normal end, not a failed connection
+            }
             catch (Exception ex) when (ex is WebSocketException or IOException or HttpRequestException or OperationCanceledException)
             {
                 if (finishing) break;

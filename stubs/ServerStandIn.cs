@@ -236,8 +236,10 @@ public static class ServerStandIn
         app.MapPost("/api/managed/direct/start", Signed(state, (_, account, body) =>
         {
             string id = body?["id"]?.GetValue<string>() ?? "", model = body?["model"]?.GetValue<string>() ?? "";
-            if (!state.Credentials.TryGetValue(body?["keyId"]?.GetValue<string>() ?? "", out var credential) || credential.Account != account
-                || credential.ExpiresAt <= DateTimeOffset.UtcNow.ToUnixTimeSeconds())
+            string keyId = body?["keyId"]?.GetValue<string>() ?? "";
+            var credential = state.Credentials.Values.FirstOrDefault(c => c.Account == account && c.Key.KeyId == keyId
+                && c.ExpiresAt > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            if (credential is null)
                 return Error(409, "DIRECT_CREDENTIAL_STALE", "Fetch a new provider credential.");
             if (!Guid.TryParse(id, out Guid _) || state.Leases.ContainsKey(id)) return Error(400, "INVALID_LEASE", "Send a new lease id.");
             if (!credential.Models.Contains(model)) return Error(400, "MODEL_UNAVAILABLE", "Choose a model enabled for your plan.");

@@ -93,16 +93,22 @@ public class ManagedTests(StandInsFixture stubs)
     }
 
     [Fact]
-    public async Task Transcription_stops_with_the_code_when_no_seconds_are_left()
+    public async Task Transcription_renews_an_expired_lease_and_stops_with_the_code_when_no_seconds_are_left()
     {
         using var api = await stubs.SignedIn();
         var failure = new TaskCompletionSource<string>();
+        var connects = new List<string>();
         await using var speech = new SpeechClient(api);
         speech.Failure += message => failure.TrySetResult(message);
-        State.SecondsLimit = 0;
+        speech.Status += status => { if (status.StartsWith("Listening · ")) lock (connects) connects.Add(status); };
+        State.SecondsLimit = 1;
         try
         {
             speech.Start(default);
+            // A one-second lease runs out: the next one is a fresh connection, not a retry after a failure.
+            await StandInsFixture.Eventually(() => { lock (connects) return connects.Count >= 2; });
+            lock (connects) Assert.Equal("Listening · connecting…", connects[1]);
+            State.SecondsLimit = 0;
             await failure.Task.WaitAsync(TimeSpan.FromSeconds(10));
         }
         finally { State.SecondsLimit = 3_600; }
