@@ -360,14 +360,13 @@ public sealed partial class DirectProviders : IDisposable
     }
     private static int Accepted(JsonNode authorization, string id)
     {
-        int tokenLimit;
         if (!Guid.TryParse(id, out _) || Wire.Text(authorization, "id", "") != id ||
             authorization["maxOutputTokens"]?.GetValue<int>() is not int capped ||
             capped is < 128 or > 32768)
         {
             throw new InvalidDataException("Invalid direct authorization.");
         }
-        return tokenLimit = capped;
+        return capped;
     }
     private sealed class OverlapRefused : Exception
     {
