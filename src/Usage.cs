@@ -160,10 +160,10 @@ public static class UsageText
         {
             return "Resets now";
         }
-        var short_ = remaining.TotalHours < 1 ? "in " + Math.Max(1, (int)Math.Ceiling(remaining.TotalMinutes)) + " min"
+        var relative = remaining.TotalHours < 1 ? "in " + Math.Max(1, (int)Math.Ceiling(remaining.TotalMinutes)) + " min"
             : remaining.TotalDays < 1 ? "in " + (int)Math.Round(remaining.TotalHours) + " h"
             : "in " + (int)Math.Round(remaining.TotalDays) + (Math.Round(remaining.TotalDays) == 1 ? " day" : " days");
-        return "Resets " + at.ToString("ddd h:mm tt", Invariant) + " (" + short_ + ")";
+        return "Resets " + at.ToString("ddd h:mm tt", Invariant) + " (" + relative + ")";
     }
 
     /// <summary>
