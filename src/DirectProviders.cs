@@ -489,7 +489,7 @@ public sealed partial class DirectProviders : IDisposable
     public void FinishSpeech(SpeechLease lease, long bytes, string reference)
     {
         string account = lease.Account;
-        Queue(new DirectReport(lease.Id, "complete", (int)Math.Ceiling(Math.Clamp(bytes, 0, lease.Seconds * 32_000L) / 32_000d),
+        Queue(new DirectReport(lease.Id, "complete", (int)Math.Ceiling(Math.Clamp(bytes, 0, lease.Seconds * (long)SilenceGate.BytesPerSecond) / (double)SilenceGate.BytesPerSecond),
             ProviderRequestId: ProviderProtocol.Reference(reference)), account);
     }
     public void Dispose()

@@ -49,7 +49,7 @@ public sealed class SpeechClient : IAsyncDisposable
 
     public void Push(byte[] pcm)
     {
-        if (pcm.Length is <= 0 or > 32_000 || pcm.Length % 2 != 0)
+        if (pcm.Length is <= 0 or > SilenceGate.BytesPerSecond || pcm.Length % 2 != 0)
             throw new ArgumentException("Audio must be mono, 16 kHz, signed 16-bit PCM in frames of at most one second.");
         if (!finishing && lifetime is { IsCancellationRequested: false })
             frames.Writer.TryWrite(pcm);
@@ -150,7 +150,7 @@ public sealed class SpeechClient : IAsyncDisposable
                 var decision = silence is null ? new SilenceGate.Decision([frame], false) : silence.Process(frame);
                 foreach (var part in decision.Send)
                 {
-                    long remaining = usage.Lease.Seconds * 32_000L - usage.Bytes;
+                    long remaining = usage.Lease.Seconds * (long)SilenceGate.BytesPerSecond - usage.Bytes;
                     if (remaining <= 0) return;
                     int count = (int)Math.Min(part.Length, remaining);
                     await sends.WaitAsync(ct).ConfigureAwait(false);
