@@ -484,7 +484,7 @@ public sealed partial class DirectProviders : IDisposable
     }
     public Task CheckSpeech(SpeechLease lease, CancellationToken ct)
     {
-        return api.ManagedJson("/api/managed/direct/status", new { id = lease.Id }, ct)!;
+        return api.ManagedJson("/api/managed/direct/status", new { id = lease.Id }, ct);
     }
     public void FinishSpeech(SpeechLease lease, long bytes, string reference)
     {

@@ -1,8 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Runtime;
 
 namespace MeetingCopilot.Core;
 

@@ -207,7 +207,7 @@ public static partial class ProviderProtocol
                     "DeepSeek models cannot read screenshots. Choose Claude, OpenAI or Gemini to send an image.");
             }
 
-            JsonNode deepSeekBody = ProviderProtocol.SerializeRequest(new
+            JsonNode deepSeekBody = SerializeRequest(new
             {
                 model,
                 messages = new[] { new { role = "system", content = instructions } }
@@ -223,7 +223,7 @@ public static partial class ProviderProtocol
         if (provider == "celeris")
         {
             // Images go in the chat completions format, and each one adds a fixed amount to the estimate.
-            JsonNode gemmaBody = ProviderProtocol.SerializeRequest(new
+            JsonNode gemmaBody = SerializeRequest(new
             {
                 model,
                 messages = new object[] { new { role = "system", content = instructions } }
@@ -261,7 +261,7 @@ public static partial class ProviderProtocol
                     string[] images = m.Role == "user" ? m.Images ?? [] : [];
                     IEnumerable<object> pictures = images.Select(image =>
                     {
-                        System.Text.RegularExpressions.Match part = ImagePattern().Match(image);
+                        Match part = ImagePattern().Match(image);
                         return new { type = "image", source = new { type = "base64", media_type = part.Groups[1].Value, data = part.Groups[2].Value } };
                     });
                     IEnumerable<object> body = head > 0 && index == 0
@@ -295,7 +295,7 @@ public static partial class ProviderProtocol
                 parts = (m.Images ?? [])
                     .Select(image =>
                     {
-                        System.Text.RegularExpressions.Match part = ImagePattern().Match(image);
+                        Match part = ImagePattern().Match(image);
                         object inline = new { mimeType = part.Groups[1].Value, data = part.Groups[2].Value };
                         return (object)new { inlineData = inline };
                     }).Append(new { text = m.Text }).ToArray() });
@@ -324,7 +324,7 @@ public static partial class ProviderProtocol
                 : m.Text),
         });
         // The backend stores every response unless it is told not to.
-        JsonNode openAi = ProviderProtocol.SerializeRequest(new { model, input = inputMessages, instructions });
+        JsonNode openAi = SerializeRequest(new { model, input = inputMessages, instructions });
         JsonNode openAiBody = openAi.DeepClone();
         openAiBody["store"] = false;
         openAiBody["stream"] = true;

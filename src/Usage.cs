@@ -257,7 +257,7 @@ public static class ModelCatalog
     /// </summary>
     public static string Multiplier(double weight)
     {
-        var culture = System.Globalization.CultureInfo.InvariantCulture;
+        var culture = CultureInfo.InvariantCulture;
         return (weight < 10 ? weight.ToString("0.##", culture) : weight.ToString("0.#", culture)) + "x usage";
     }
 

@@ -1,6 +1,3 @@
-using System.Net.Http.Json;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
