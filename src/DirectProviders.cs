@@ -428,7 +428,7 @@ public sealed partial class DirectProviders : IDisposable
             }
             catch (Exception error)
             {
-                granting.ContinueWith(t => { if (t.IsCompletedSuccessfully) { t.Result.Dispose(); } }, TaskScheduler.Default);
+                Drop(granting);
                 if (error is ServiceException { Code: "DIRECT_CREDENTIAL_STALE" })
                 {
                     Forget("deepgram");
@@ -444,7 +444,7 @@ public sealed partial class DirectProviders : IDisposable
             {
                 if (!Guid.TryParse(id, out _) || seconds is < 1 or > 300)
                 {
-                    granting.ContinueWith(t => { if (t.IsCompletedSuccessfully) { t.Result.Dispose(); } }, TaskScheduler.Default);
+                    Drop(granting);
                     throw new InvalidDataException("Invalid speech authorization.");
                 }
                 using HttpResponseMessage response = await granting;
